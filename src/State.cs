@@ -171,13 +171,11 @@ namespace Rendario.StateEngine
             // this needs to check for their existance
             if (!returnValue)
 			{
-				// Start by assuming the trigger will be processed...
-				returnValue = true;
 				foreach(Transition currTran in inStateTransitions)
 				{
 					// If the old trigger equals the one currently sent in, then process
 					if (currTran.Trigger == trigger)
-						currTran.ProcessTrigger(trigger, e);
+						returnValue |= currTran.ProcessTrigger(trigger, e);
 				}
 			}
 
