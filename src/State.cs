@@ -259,8 +259,7 @@ namespace Rendario.StateEngine
             {
                 this.doActivity.CancelAsync();
                 // Blocks the exiting thread, which holds the transition lock, until the handler
-                // returns and DoWork sees the pending cancel; only then does the next state's
-                // entry begin.
+                // returns; only then does the next state's entry begin.
                 this.doActivityCancelled.WaitOne();
                 Log.Trace("[" + chart.Name + "] Do Activity canceled");
             }
@@ -322,21 +321,28 @@ namespace Rendario.StateEngine
 
         void doActivity_DoWork(object sender, DoWorkEventArgs e)
         {
-            // Set the name of the thread for debugging, testing and error handling
-            Thread.CurrentThread.Name = this.Name + "_DoActivity";
+            // Set the name of the thread for debugging, testing and error handling; a reused pool
+            // thread may already hold a name that the runtime lets no one set again.
+            try
+            {
+                Thread.CurrentThread.Name = this.Name + "_DoActivity";
+            }
+            catch (InvalidOperationException)
+            {
+            }
 
             if (this.ExecuteDo != null)
             {
                 // Create the event args and pass the background worker to the do activity
                 this.ExecuteDo(this, new ExecuteDoEventArgs(e.Argument, this.doActivity, this.chart));
 
-                // The signal is set only if cancellation was requested; a handler that ends
-                // normally never sets it, and Exit then does not wait because IsBusy is false.
+                // The signal is set whenever the handler returns, so an Exit that still sees the
+                // worker busy after a normal end does not wait for a cancel that never comes.
                 if (doActivity.CancellationPending)
                 {
                     e.Cancel = true;
-                    doActivityCancelled.Set();
                 }
+                doActivityCancelled.Set();
             }
         }
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Rendario.StateEngine.Tests
@@ -226,6 +227,42 @@ namespace Rendario.StateEngine.Tests
             Assert.False(job.FinishedEntered.Wait(500));
             Assert.Equal("Idle", job.Model.ToString());
             Assert.Throws<ArgumentNullException>(() => new ExecuteDoEventArgs(1, null, job.Model));
+        }
+
+        [Fact]
+        public void DoActivity_LeavingWhileTheEndedWorkerStillReportsBusyDoesNotHang()
+        {
+            // As on a UI thread: the worker's completion is posted to the thread that fires the
+            // triggers and stays queued there, so the worker is still busy when Exit runs.
+            Job job = new Job();
+            HeldContext held = new HeldContext();
+            job.Working.ExecuteDo += (s, e) => { };
+            job.Model.Run();
+            SynchronizationContext previous = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(held);
+            try
+            {
+                job.Model.ProcessTrigger(job.Start);
+            }
+            finally
+            {
+                SynchronizationContext.SetSynchronizationContext(previous);
+            }
+            Assert.True(held.Posted.Wait(5000));
+
+            Assert.True(Task.Run(() => job.Model.ProcessTrigger(job.Stop)).Wait(5000));
+            Assert.Equal("Idle", job.Model.ToString());
+        }
+
+        /// <summary>Keeps every posted callback queued, as a thread busy with a trigger does.</summary>
+        private class HeldContext : SynchronizationContext
+        {
+            public readonly ManualResetEventSlim Posted = new ManualResetEventSlim();
+
+            public override void Post(SendOrPostCallback d, object state)
+            {
+                this.Posted.Set();
+            }
         }
 
         /// <summary>Job {Idle, Working, Finished}: start, stop and done move between them.</summary>
