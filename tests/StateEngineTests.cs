@@ -254,7 +254,7 @@ namespace Rendario.StateEngine.Tests
             Assert.Equal("Idle", job.Model.ToString());
         }
 
-        /// <summary>Keeps every posted callback queued, as a thread busy with a trigger does.</summary>
+        /// <summary>Never runs a posted callback, as a thread still busy with a trigger does not yet.</summary>
         private class HeldContext : SynchronizationContext
         {
             public readonly ManualResetEventSlim Posted = new ManualResetEventSlim();
