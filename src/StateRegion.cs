@@ -127,18 +127,17 @@ namespace Rendario.StateEngine
 		    {
 		        // Process the initalizing transition
 		        bool success = false;
-		        foreach (Transition past in transitions)
+		        foreach (Transition currTran in transitions)
 		        {
-		            // If trigger for the past transition is equal to passed in trigger then
-		            // evaluate it
-		            if (past.BeginState == this.initialState)
+		            // If this transition begins at the initial state then evaluate it
+		            if (currTran.BeginState == this.initialState)
 		            {
 		                // The init transition is processed with null args, so its Execute handlers
 		                // receive null rather than the entering trigger's data.
-		                success = past.ProcessTrigger(Trigger.InitializeTrigger, null);
+		                success = currTran.ProcessTrigger(Trigger.InitializeTrigger, null);
 		                if (success)
 		                {
-		                    this.currentState = past.EndState;
+		                    this.currentState = currTran.EndState;
                             this.currentState.Enter(e);
                             break;
 		                }
