@@ -75,8 +75,8 @@ namespace Rendario.StateEngine
         /// </summary>
         public event EventHandler<ExecuteDoEventArgs> ExecuteDo;
 
-        // Cancellation has come through.
-        ManualResetEvent doActivityCancelled = new ManualResetEvent(false);
+        // Set whenever the do activity handler returns.
+        ManualResetEvent doActivityEnded = new ManualResetEvent(false);
 
 		/// <summary>
 		/// Initializes an instance of the <see cref="State"/> class.
@@ -222,9 +222,9 @@ namespace Rendario.StateEngine
             if (this.ExecuteDo != null)
             {
                 Log.Trace("[" + chart.Name + "] Starting Do Activity");
-                // The signal is reset so Exit waits for this run's cancellation, not a previous
+                // The signal is reset so Exit waits for this run's end, not a previous
                 // one's.
-                doActivityCancelled.Reset();
+                doActivityEnded.Reset();
                 doActivity = new BackgroundWorker();
                 doActivity.WorkerSupportsCancellation = true;
                 doActivity.DoWork += new DoWorkEventHandler(doActivity_DoWork);
@@ -260,7 +260,7 @@ namespace Rendario.StateEngine
                 this.doActivity.CancelAsync();
                 // Blocks the exiting thread, which holds the transition lock, until the handler
                 // returns; only then does the next state's entry begin.
-                this.doActivityCancelled.WaitOne();
+                this.doActivityEnded.WaitOne();
                 Log.Trace("[" + chart.Name + "] Do Activity canceled");
             }
 		}
@@ -342,7 +342,7 @@ namespace Rendario.StateEngine
                 {
                     e.Cancel = true;
                 }
-                doActivityCancelled.Set();
+                doActivityEnded.Set();
             }
         }
 
@@ -365,8 +365,8 @@ namespace Rendario.StateEngine
                 if (doActivity != null)
                     doActivity.Dispose();
 
-                if (doActivityCancelled != null)
-                    doActivityCancelled.Close();
+                if (doActivityEnded != null)
+                    doActivityEnded.Close();
             }
         }
 
